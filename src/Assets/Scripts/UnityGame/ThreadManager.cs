@@ -90,9 +90,9 @@ public partial class ThreadManager
     }
     public int maxWorkerThreadCount => m_maxWorkerThreadCount;
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public WorkerThread GetWorkerThread(int threadIndex) => workerThreads[threadIndex - 1];
+    public WorkerThread GetWorkerThread(int threadIndex) => Array.Find(workerThreads, workerThread => workerThread.threadIndex == threadIndex);
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public bool IsWorkerThreadEnabled(int threadIndex) => workerThreads[threadIndex - 1].threadOrdinal > 0;
+    public bool IsWorkerThreadEnabled(int threadIndex) => GetWorkerThread(threadIndex).threadOrdinal > 0;
     public int enabledWorkerThreadCount { get; set; }
     public int workerThreadHolderCount => m_maxWorkerThreadCount;
 
@@ -320,12 +320,13 @@ public partial class ThreadManager
             return false;
         }
         if (threadIndex < 1 || threadIndex > m_maxWorkerThreadCount) return false;
-        if (this.workerThreads[threadIndex - 1].threadOrdinal == -1) return false;
+        var position = Array.IndexOf(this.workerThreads, GetWorkerThread(threadIndex));
+        if (this.workerThreads[position].threadOrdinal != -1) return false;
         var workerThreads = this.workerThreads;
-        this.workerThreads = ArrayUtils.Copy(workerThreads, 0, workerThreads.Length, 1);
+        this.workerThreads = ArrayUtils.Copy(workerThreads, this.enabledWorkerThreadCount, position - this.enabledWorkerThreadCount, 1);
         ++this.enabledWorkerThreadCount;
-        var workerThread = this.workerThreads[this.enabledWorkerThreadCount - 1] = workerThreads[threadIndex - 1];
-        var ith = this.workerThreads.Length - 1;
+        var workerThread = this.workerThreads[this.enabledWorkerThreadCount - 1] = workerThreads[position];
+        var ith = this.enabledWorkerThreadCount - 1;
         while (0 < ith-- && this.workerThreads[ith].threadIndex > threadIndex)
             this.workerThreads[ith + 1] = this.workerThreads[ith];
         this.workerThreads[ith + 1] = workerThread;
@@ -344,13 +345,14 @@ public partial class ThreadManager
             return false;
         }
         if (threadIndex < 1 || threadIndex > m_maxWorkerThreadCount) return false;
-        if (this.workerThreads[threadIndex - 1].threadOrdinal == -1) return false;
+        var position = Array.IndexOf(this.workerThreads, GetWorkerThread(threadIndex));
+        if (this.workerThreads[position].threadOrdinal == -1) return false;
         var workerThreads = this.workerThreads;
-        this.workerThreads = ArrayUtils.Copy(workerThreads, 0, workerThreads.Length, -1);
+        this.workerThreads = ArrayUtils.Copy(workerThreads, position + 1, workerThreads.Length - position - 1, -1);
         --this.enabledWorkerThreadCount;
-        var workerThread = this.workerThreads[^1] = workerThreads[threadIndex - 1];
+        var workerThread = this.workerThreads[^1] = workerThreads[position];
         var ith = this.workerThreads.Length - 1;
-        while (0 < ith-- && this.workerThreads[ith].threadIndex > threadIndex)
+        while (this.enabledWorkerThreadCount < ith-- && this.workerThreads[ith].threadIndex > threadIndex)
             this.workerThreads[ith + 1] = this.workerThreads[ith];
         this.workerThreads[ith + 1] = workerThread;
 
@@ -395,7 +397,7 @@ public partial class ThreadManager
     public void ApplyAffinityMask(bool force_apply = false)
     {
         if (threadAffinityStrategy == ThreadAffinityStrategy.UNITY_DEFAULT) return;
-        if (mainThreadAffinityMaskApplied == mainThreadAffinityMask) return;
+        if (mainThreadAffinityMask != ThreadAffinityMask.NONE && mainThreadAffinityMaskApplied == mainThreadAffinityMask) return;
 
         var thread = Thread.CurrentThread;
         if (mainThreadAffinityMask != ThreadAffinityMask.NONE)
@@ -425,7 +427,7 @@ public partial class ThreadManager
             else
             {
                 CalculateThreadMasksToCustomStrategy(this, out var _thread_masks);
-                mainThreadAffinityMaskApplied = _thread_masks[0];
+                mainThreadAffinityMaskApplied = ThreadManagerHelper.UnixThread_SetAffinityMask(thread.ManagedThreadId, (ulong)_thread_masks[0]);
             }
         }
     }
@@ -442,6 +444,7 @@ public partial class ThreadManager
         }
         unity_thread.pthread_handle = (ulong)thread.ManagedThreadId;
         unity_thread.ResetAffinityMask();
+        mainThreadAffinityMaskApplied = ThreadAffinityMask.NONE;
 #else
         UnityEngine.Debug.LogError("I didn't implement that!");
 #endif
@@ -648,7 +651,7 @@ public partial class ThreadManager
         else if (taskIndex == 2)
         {
             WorkerThread wt;
-            for (; ; ) { TaskManager.Relax(); if ((wt = TaskManager.instance.threadManager.workerThreads[0]).runningProcessorIndex == this.currentRunningProcessorIndex) break; }
+            for (; ; ) { TaskManager.Relax(); if ((wt = TaskManager.instance.threadManager.workerThreads[0]).runningProcessorIndex == this.currentRunningProcessorIndex || this.currentRunningProcessorIndex < 0) break; }
             workerThreads[0].BeginSamplePerformanceCounter(TaskManager.TASKINDEX_WORKERS_LAST);
         }
         taskIndex -= 1;
@@ -669,7 +672,7 @@ public partial class ThreadManager
         else if (taskIndex == 1)
         {
             WorkerThread wt;
-            for (; ; ) { TaskManager.Relax(); if ((wt = TaskManager.instance.threadManager.workerThreads[0]).runningProcessorIndex == this.currentRunningProcessorIndex) break; }
+            for (; ; ) { TaskManager.Relax(); if ((wt = TaskManager.instance.threadManager.workerThreads[0]).runningProcessorIndex == this.currentRunningProcessorIndex || this.currentRunningProcessorIndex < 0) break; }
             workerThreads[0].EndSamplePerformanceCounter(TaskManager.TASKINDEX_WORKERS_LAST);
         }
         taskIndex -= 1; if (taskIndex < 0) taskIndex += TaskManager.instance.taskCount;
@@ -688,7 +691,7 @@ public partial class ThreadManager
         else if (taskIndex == 1)
         {
             WorkerThread wt;
-            for (; ; ) { TaskManager.Relax(); if ((wt = TaskManager.instance.threadManager.workerThreads[0]).runningProcessorIndex == this.currentRunningProcessorIndex) break; }
+            for (; ; ) { TaskManager.Relax(); if ((wt = TaskManager.instance.threadManager.workerThreads[0]).runningProcessorIndex == this.currentRunningProcessorIndex || this.currentRunningProcessorIndex < 0) break; }
             workerThreads[0].BeginSamplePerformanceCounter(TaskManager.TASKINDEX_WORKERS_LAST);
         }
         taskIndex -= 1; if (taskIndex < 0) taskIndex += TaskManager.instance.taskCount;
@@ -708,7 +711,7 @@ public partial class ThreadManager
         else if (taskIndex == 1)
         {
             WorkerThread wt;
-            for (; ; ) { TaskManager.Relax(); if ((wt = TaskManager.instance.threadManager.workerThreads[0]).runningProcessorIndex == this.currentRunningProcessorIndex) break; }
+            for (; ; ) { TaskManager.Relax(); if ((wt = TaskManager.instance.threadManager.workerThreads[0]).runningProcessorIndex == this.currentRunningProcessorIndex || this.currentRunningProcessorIndex < 0) break; }
             workerThreads[0].EndSamplePerformanceCounter(TaskManager.TASKINDEX_WORKERS_LAST);
         }
         taskIndex -= 1; if (taskIndex < 0) taskIndex += TaskManager.instance.taskCount;

@@ -42,12 +42,12 @@ public class WorkerThread
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public void Free()
     {
-        if (this != TaskManager.instance.threadManager.workerThreads[threadIndex - 1]) UnityEngine.Debug.LogError("?Why are you here!!?");
+        if (this != TaskManager.instance.threadManager.GetWorkerThread(threadIndex)) UnityEngine.Debug.LogError("?Why are you here!!?");
     }
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public void Start()
     {
-        if (this != TaskManager.instance.threadManager.workerThreads[threadIndex - 1]) UnityEngine.Debug.LogError("?Why are you here!!?");
+        if (this != TaskManager.instance.threadManager.GetWorkerThread(threadIndex)) UnityEngine.Debug.LogError("?Why are you here!!?");
         if (0 <= threadOrdinal) End();
         running = 1;
 
@@ -57,7 +57,7 @@ public class WorkerThread
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public void End(int millisecondsTimeOut = 500)
     {
-        if (this != TaskManager.instance.threadManager.workerThreads[threadIndex - 1]) UnityEngine.Debug.LogError("?Why are you here!!?");
+        if (this != TaskManager.instance.threadManager.GetWorkerThread(threadIndex)) UnityEngine.Debug.LogError("?Why are you here!!?");
         if (threadOrdinal < 0 || thread == null) return;
         running = 0;
 
@@ -70,7 +70,7 @@ public class WorkerThread
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public void EnableParticipant()
     {
-        if (this != TaskManager.instance.threadManager.workerThreads[threadIndex - 1]) UnityEngine.Debug.LogError("?Why are you here!!?");
+        if (this != TaskManager.instance.threadManager.GetWorkerThread(threadIndex)) UnityEngine.Debug.LogError("?Why are you here!!?");
 
         manager.frameBarrier.EnableParticipant(participantIndex);
         manager.phaseBarrier.EnableParticipant(participantIndex);
@@ -78,7 +78,7 @@ public class WorkerThread
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public void DisableParticipant()
     {
-        if (this != TaskManager.instance.threadManager.workerThreads[threadIndex - 1]) UnityEngine.Debug.LogError("?Why are you here!!?");
+        if (this != TaskManager.instance.threadManager.GetWorkerThread(threadIndex)) UnityEngine.Debug.LogError("?Why are you here!!?");
 
         manager.frameBarrier.DisableParticipant(participantIndex);
         manager.phaseBarrier.DisableParticipant(participantIndex);
@@ -87,7 +87,8 @@ public class WorkerThread
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public void Run()
     {
-        if (this != TaskManager.instance.threadManager.workerThreads[threadIndex - 1]) UnityEngine.Debug.LogError("?Why are you here!!?");
+        if (this != TaskManager.instance.threadManager.GetWorkerThread(threadIndex)) UnityEngine.Debug.LogError("?Why are you here!!?");
+        ThreadManagerHelper.RegisterCurrentThread();
 
         var sp = manager.quitTokenSource;
         HybridBarrier fb = manager.frameBarrier;
@@ -132,8 +133,9 @@ public class WorkerThread
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public void ApplyAffinityMask(bool force_apply = false)
     {
+        if (manager.IsCustomWorkerThreadAffinityStrategy()) { ThreadManager.CalculateThreadMasksToCustomStrategy(manager, out var thread_masks); affinityMask = thread_masks[threadOrdinal]; }
         if (manager.threadAffinityStrategy == ThreadAffinityStrategy.UNITY_DEFAULT || affinityMask == ThreadAffinityMask.NONE) return;
-        var thread = Thread.CurrentThread;
+        var thread = this.thread;
         var result_mask = affinityMask;
 #if UNITY_STANDALONE
         if (!force_apply)
@@ -162,14 +164,14 @@ public class WorkerThread
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public void BeginSamplePerformanceCounter(int taskIndex)
     {
-        if (this != TaskManager.instance.threadManager.workerThreads[threadIndex - 1]) UnityEngine.Debug.LogError("?Why are you here!!?");
+        if (this != TaskManager.instance.threadManager.GetWorkerThread(threadIndex)) UnityEngine.Debug.LogError("?Why are you here!!?");
         manager.performanceCountersOnWorkersTaskBegin[threadIndex - 1] = PerformanceCounter.CurrentCount;
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public void EndSamplePerformanceCounter(int taskIndex)
     {
-        if (this != TaskManager.instance.threadManager.workerThreads[threadIndex - 1]) UnityEngine.Debug.LogError("?Why are you here!!?");
+        if (this != TaskManager.instance.threadManager.GetWorkerThread(threadIndex)) UnityEngine.Debug.LogError("?Why are you here!!?");
         manager.performanceCountersOnWorkersTaskEnd[threadIndex - 1] = PerformanceCounter.CurrentCount;
     }
 }
