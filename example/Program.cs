@@ -1,9 +1,11 @@
-// The engine's part (the frame loop) and the game's part (a task enum and its logic) around the thread system.
+// The engine's part (the frame loop, mouse and wheel, the profiler window's objects) and the game's part
+// (a task enum and its logic) around the thread system.
 // Usage: dotnet run --project example -- [ThreadAffinityStrategy] [--disable THREAD_INDEX]
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using UnityEngine;
 
 enum GameTask { Physics, Logic, Render }
 
@@ -51,6 +53,43 @@ static class Program
             Console.WriteLine($"Frame {frame}: " + string.Join("  ", ran.Select((ordinals, i) => $"{tm.taskEnumNames[i]} ran on [{string.Join(",", ordinals.OrderBy(o => o))}]")) +
                 $"  frame errors: workers [{string.Join(",", tm.workerThreads.OrderBy(w => w.threadIndex).Select(w => w.frameErrorCount))}]");
         }
+
+        // The deep profiler window on the running frames: the engine's frame loop runs the game, then the window's late update.
+        var window = DeepProfilerScene.Build();
+        window.Awake();
+        window.OnEnable();
+        for (int i = 0; i < 30; i++)
+        {
+            tm.ProcessFrame(tm.frameCounter + 1);
+            window.LateUpdate();
+        }
+        var model = window.profiler;
+        var bars = window.barsSection.rectTrans.GetMouseInPos();
+        // Zoom out with the wheel, the mouse at the bars' left edge, until the current frame is in view (the game paused meanwhile).
+        Input.mousePosition = new Vector3(bars.x + 1, bars.y + 1, 0);
+        Input.mouseScrollDelta = new Vector2(0, -1);
+        while ((double)model.current_end_frame_event_time / window.freq * 1e6 > window.barGraph.timeStart + window.barsSection.rectTrans.rect.width * window.barGraph.timeScale)
+            window.LateUpdate();
+        Input.mouseScrollDelta = new Vector2(0, 0);
+        Console.WriteLine($"Zoomed out with the wheel to {window.barGraph.timeScale:F3} us per pixel; frame {model.posBuffer[model.cur_model_frame_index]} from {model.current_start_frame_event_time / 1000.0:F1} to {model.current_end_frame_event_time / 1000.0:F1} us");
+
+        // Move the mouse over the first task's bar: the bars pick what is under it as they draw, the next update shows it.
+        var func = model.funcMap[model.cur_model_frame_index][0];
+        Input.mousePosition = new Vector3(bars.x + (float)(((func.start + func.end) / 2.0 / window.freq * 1e6 - window.barGraph.timeStart) / window.barGraph.timeScale), bars.y + 1, 0);
+        window.LateUpdate();
+        window.LateUpdate();
+        Console.WriteLine($"Hover tip: {(window.barGraph.hoverTipRect.gameObject.activeSelf ? window.barGraph.hoverTipText.text : "(none)")}");
+        Console.WriteLine("Legend: " + string.Join("; ", window.infos.legendEnties.Where(e => e.timeCostText.text != "").Select(e => $"{e.nameText.text} {e.timeCostText.text}")));
+        Console.WriteLine("Summary: " + string.Join("; ", window.infos.summaryTexts.Select(t => t.text).Where(t => t != "")));
+        Console.WriteLine($"Game status: {window.settings.gameStatusText.text}");
+        foreach (var header in window.threadList.headers)
+            Console.WriteLine($"Thread header: {header.threadText.text}, {header.cpuText.text}, {header.affinityMaskBtn.text}");
+
+        Input.mousePosition = new Vector3(bars.x - 50, bars.y - 50, 0);
+        window.LateUpdate();
+        Console.WriteLine($"Mouse outside the bars: hover tip {(window.barGraph.hoverTipRect.gameObject.activeSelf ? "shown" : "hidden")}");
+        window.OnDisable();
+        window.OnDestroy();
         taskManager.Quit();
     }
 }

@@ -102,6 +102,7 @@ public class UIDeepProfilerBarGraph : ManualBehaviour {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void _OnOpen() {
         barRenderer = profiler.profiler._render_device_agent.New<DeepProfilerBarRenderer>();
+        barRenderer.barGraph = this;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

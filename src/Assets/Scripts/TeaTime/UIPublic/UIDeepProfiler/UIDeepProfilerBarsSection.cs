@@ -26,6 +26,8 @@ public class UIDeepProfilerBarsSection : ManualBehaviour {
     public long _record_current_start;
     public long _record_current_end;
 
+    public bool mouseIn => rectTrans.GetMouseIn();
+
     #region Unity回调
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void _OnCreate() {

@@ -71,6 +71,7 @@ public partial class UIDeepProfilerInfos : ManualBehaviour {
         for (int i = 0; i < DPEntryLength; i++) {
             legendEnties[i] = Instantiate(legendEntryPrefab);
             legendEnties[i].name = ((DPEntryType)i).ToString();
+            legendEnties[i].Init(new DPEntry { entryIndex = -1, entryType = (DPEntryType)i }, new Color(i % 3 * 0.5f, i / 3 % 3 * 0.5f, i / 9 * 0.5f, 1f));
             legendEnties[i].transform.SetParent(legendGroupRect.transform);
             legendEnties[i].transform.localScale = Vector3.one;
             legendEnties[i].transform.localPosition = Vector3.zero;

@@ -23,6 +23,9 @@ public class UIDeepProfilerLegendEntry : MonoBehaviour {
     public void Init(DPEntry _type, Color _color) {
         type = _type;
         color = _color;
+        sb = new StringBuilder();
+        RefreshNameText();
+        RefreshColor();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
