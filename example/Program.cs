@@ -65,13 +65,13 @@ static class Program
         }
         var model = window.profiler;
         var bars = window.barsSection.rectTrans.GetMouseInPos();
-        // Zoom out with the wheel, the mouse at the bars' left edge, until the current frame is in view (the game paused meanwhile).
+        // Zoom with the wheel, the mouse at the bars' left edge, until the current frame fills the view (the game paused meanwhile).
+        double FrameEndInView() => ((double)model.current_end_frame_event_time / window.freq * 1e6 - window.barGraph.timeStart) / (window.barsSection.rectTrans.rect.width * window.barGraph.timeScale);
         Input.mousePosition = new Vector3(bars.x + 1, bars.y + 1, 0);
-        Input.mouseScrollDelta = new Vector2(0, -1);
-        while ((double)model.current_end_frame_event_time / window.freq * 1e6 > window.barGraph.timeStart + window.barsSection.rectTrans.rect.width * window.barGraph.timeScale)
-            window.LateUpdate();
+        for (Input.mouseScrollDelta = new Vector2(0, 1); FrameEndInView() < 0.5; ) window.LateUpdate();
+        for (Input.mouseScrollDelta = new Vector2(0, -1); FrameEndInView() > 1; ) window.LateUpdate();
         Input.mouseScrollDelta = new Vector2(0, 0);
-        Console.WriteLine($"Zoomed out with the wheel to {window.barGraph.timeScale:F3} us per pixel; frame {model.posBuffer[model.cur_model_frame_index]} from {model.current_start_frame_event_time / 1000.0:F1} to {model.current_end_frame_event_time / 1000.0:F1} us");
+        Console.WriteLine($"Zoomed with the wheel to {window.barGraph.timeScale:F3} us per pixel; frame {model.posBuffer[model.cur_model_frame_index]} from {model.current_start_frame_event_time / 1000.0:F1} to {model.current_end_frame_event_time / 1000.0:F1} us");
 
         // Move the mouse over the first task's bar: the bars pick what is under it as they draw, the next update shows it.
         var func = model.funcMap[model.cur_model_frame_index][0];

@@ -43,6 +43,7 @@ public class DeepProfilerModel {
     public float per_core_uninterruptible_sleep_time;
     public float per_core_interruptible_sleep_time;
 
+    bool m_hasFrame;
     long m_lastFrameCounter;
     long m_lastFrameEnd;
     long[][] m_lastCpuTicks;
@@ -52,6 +53,7 @@ public class DeepProfilerModel {
         this.freq = freq;
         invFreq = 1.0 / freq;
         gamestate_status = TaskManager.instance.active ? 1 : 0;
+        m_lastFrameCounter = TaskManager.instance.threadManager.frameCounter; // frames before the window opened were not sampled
         _render_device_agent = new DeepProfilerRenderDeviceAgent(this);
         for (int i = 0; i < kFrameSlotCount; i++) {
             funcMap[i] = new Dictionary<int, DPEntryFunc>();
@@ -115,9 +117,9 @@ public class DeepProfilerModel {
         var end = tm.performanceCountersOnTaskEnd[Slot(taskCount - 1)];
         for (int i = 0; i < tm.enabledWorkerThreadCount; i++)
             end = Math.Max(end, tm.performanceCountersOnWorkersTaskEnd[tm.workerThreads[i].threadIndex - 1]);
-        var origin = m_lastFrameCounter == 0 ? start : m_lastFrameEnd;
+        var origin = m_hasFrame ? m_lastFrameEnd : start;
 
-        cur_model_frame_index = m_lastFrameCounter == 0 ? 0 : (cur_model_frame_index + 1) % kFrameSlotCount;
+        cur_model_frame_index = m_hasFrame ? (cur_model_frame_index + 1) % kFrameSlotCount : 0;
         var funcs = funcMap[cur_model_frame_index];
         var talents = talentsDataMap[cur_model_frame_index];
         funcs.Clear();
@@ -137,6 +139,7 @@ public class DeepProfilerModel {
         prev_end_frame_event_time = m_lastFrameEnd - origin;
         current_start_frame_event_time = frame_event_time[cur_model_frame_index] = start - origin;
         current_end_frame_event_time = frame_event_time[cur_model_frame_index + 1] = end - origin;
+        m_hasFrame = true;
         m_lastFrameCounter = tm.frameCounter;
         m_lastFrameEnd = end;
     }

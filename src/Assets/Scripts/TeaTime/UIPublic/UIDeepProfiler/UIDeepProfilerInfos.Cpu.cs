@@ -12,13 +12,16 @@ public partial class UIDeepProfilerInfos {
         }
     }
 
-    // Starts a new window of the model's processor times once aveFrame frames have passed.
+    // Starts a new window of the summed time costs and of the model's processor times once aveFrame frames have passed.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ResetCpuStat() {
         var model = barGraphRef.profiler.profiler;
         var frame = model.posBuffer[model.cur_model_frame_index];
         if (frame - cpuStatWindowBeginFrame < aveFrame) return;
         cpuStatWindowBeginFrame = frame;
+        System.Array.Clear(timeCostsTotalFrame);
+        System.Array.Clear(timeCostsMaxFrame);
+        System.Array.Clear(timeCostsSummaryFrame);
         System.Array.Clear(model.cpu_time_time_overall);
         model.per_core_runnable_time = 0;
         model.per_core_sleep_time = 0;
