@@ -241,7 +241,7 @@ public class ProfilerTests
         Assert.False(p.frames.tm.samplePerformanceCounters);
         p.window.OnDestroy();
         Assert.All(panels, panel => Assert.False(panel.created || panel.inited));
-        var legendText = p.window.infos.legendEnties[0].timeCostText.text = "after close";
+        p.window.infos.legendEnties[0].timeCostText.text = "after close";
         ManualBehaviour.DispatchEvent(EUIEvent.UIDPEntriesInModel); // Infos no longer listens
         Assert.Equal("after close", p.window.infos.legendEnties[0].timeCostText.text);
         p.frames.Dispose();

@@ -62,7 +62,10 @@ public class ThreadSystemTests
         var worker = frames.tm.workerThreads[0].thread;
         bool Blocked() => (worker.ThreadState & ThreadState.WaitSleepJoin) != 0;
 
-        frames.tm.SetBarrierWaitingStrategy(BarrierWaitingStrategy.BusyWaiting);
+        var busy = BarrierWaitingStrategy.EventWaiting; // turned to busy waiting by its setters
+        busy.SetFrameBusyWaiting();
+        busy.SetPhaseBusyWaiting();
+        frames.tm.SetBarrierWaitingStrategy(busy);
         frames.Run(1);
         Thread.Sleep(200);
         Assert.False(Blocked());

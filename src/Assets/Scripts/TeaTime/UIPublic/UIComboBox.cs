@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
-using UnityEngine.UI;
 
 public class UIComboBox : MonoBehaviour {
     public class Item {
@@ -14,7 +13,6 @@ public class UIComboBox : MonoBehaviour {
         }
     }
 
-    public Text label;
     public List<Item> items = new List<Item>();
     public Action onItemIndexChange;
     int m_itemIndex;
@@ -29,9 +27,9 @@ public class UIComboBox : MonoBehaviour {
         }
     }
 
+    // Keeps the index on an item of the refreshed list
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RefreshItems() {
         m_itemIndex = Math.Clamp(m_itemIndex, 0, Math.Max(items.Count - 1, 0));
-        if (label != null) label.text = items.Count > 0 ? items[m_itemIndex].text : "";
     }
 }
