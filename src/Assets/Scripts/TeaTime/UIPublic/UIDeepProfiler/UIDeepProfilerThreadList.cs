@@ -16,11 +16,11 @@ public class UIDeepProfilerThreadList : MonoBehaviour {
         this.threadManager = threadManager;
         float beginPos = rectTrans.rect.height;
         for (int ordinal = 0; ordinal <= threadManager.enabledWorkerThreadCount; ordinal++) {
-            var header = headers.Count > ordinal ? headers[ordinal] : Instantiate(headerPrefab);
             if (headers.Count <= ordinal) {
-                header.transform.SetParent(rectTrans);
-                headers.Add(header);
+                headers.Add(Instantiate(headerPrefab));
+                headers[ordinal].transform.SetParent(rectTrans);
             }
+            var header = headers[ordinal];
             var threadIndex = ordinal == 0 ? 0 : threadManager.workerThreads[ordinal - 1].threadIndex;
             header.SetData(threadIndex, new GameData { name = ordinal == 0 ? "Main Thread" : $"Worker {threadIndex}" }, null);
             header.threadManager = threadManager;
