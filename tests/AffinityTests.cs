@@ -33,6 +33,7 @@ public class AffinityTests
 
             // Custom exclusive: every thread may use both processors, each gets one of its own
             tm.mainThreadAffinityMask = ThreadAffinityMask.NONE;
+            worker.affinityMask = ThreadAffinityMask.NONE;
             tm.customMainThreadAffinityMask = (ThreadAffinityMask)0b11;
             tm.customWorkerThreadAffinityMasks = new[] { (ThreadAffinityMask)0b11 };
             tm.threadAffinityStrategy = ThreadAffinityStrategy.CUSTOM_THREAD_EXCLUSIVE;
@@ -42,6 +43,10 @@ public class AffinityTests
             Assert.Equal((ulong)worker.affinityMaskApplied, Frames.OsMask(worker.thread));
             frames.Run(1);
             Assert.Equal(0, worker.frameErrorCount);
+
+            tm.threadAffinityStrategy = ThreadAffinityStrategy.AUTO_THREAD_EXCLUSIVE; // the computed mask was not the worker's own
+            Assert.Equal(0b11UL, Frames.OsMask(worker.thread));
+            Assert.Equal(ThreadAffinityMask.NONE, worker.affinityMask);
 
             tm.RevertThreadAffinity();
             Assert.Equal(0b11UL, Frames.OsMask(main));

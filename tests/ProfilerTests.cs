@@ -120,6 +120,7 @@ public class ProfilerTests
         Assert.Equal(p.model.current_end_frame_event_time, p.barGraph.barRenderer.desc.current_end_frame_event_time);
         Assert.True(s.prevEndLineImage.enabled && s.leftBgImage.enabled && s.currentEndLineImage.enabled);
         Assert.Equal((float)(p.Us(s._record_prev_end - s._record_current_start) / 100), s.prevEndLineTrans.localPosition.x, 3);
+        Assert.Equal((float)(p.Us(s._record_current_end - s._record_current_start) / 100), s.currentEndLineTrans.localPosition.x, 3); // the frame's length after its start
         Assert.Equal(s.currentEndLineTrans.localPosition.x, s.rightBgTrans.localPosition.x);
 
         p.barGraph.timeStart = p.Us(p.model.current_start_frame_event_time) - 1300 * 100; // the frame right of the view

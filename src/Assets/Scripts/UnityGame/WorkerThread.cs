@@ -133,7 +133,7 @@ public class WorkerThread
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public void ApplyAffinityMask(bool force_apply = false)
     {
-        if (manager.IsCustomWorkerThreadAffinityStrategy()) { ThreadManager.CalculateThreadMasksToCustomStrategy(manager, out var thread_masks); affinityMask = thread_masks[threadOrdinal]; }
+        if (manager.IsCustomWorkerThreadAffinityStrategy()) { ThreadManager.CalculateThreadMasksToCustomStrategy(manager, out var thread_masks); affinityMaskApplied = ThreadManagerHelper.UnixThread_SetAffinityMask(this.thread.ManagedThreadId, (ulong)thread_masks[threadOrdinal]); return; }
         if (manager.threadAffinityStrategy == ThreadAffinityStrategy.UNITY_DEFAULT || affinityMask == ThreadAffinityMask.NONE) return;
         var thread = this.thread;
         var result_mask = affinityMask;

@@ -111,11 +111,11 @@ public class UIDeepProfilerBarsSection : ManualBehaviour {
 
         if ((double)(_record_current_end - barGraphRef.timeStart * 1000) / freq * 1000000 < rectTrans.rect.width * barGraphRef.timeScale) {
             var frame_timeline_end = (double)(_record_current_end) / freq * 1000000;
-            currentEndLineTrans.localPosition = new Vector3((float)((frame_timeline_end - _record_current_start) / barGraphRef.timeScale), 0f, 0f);
+            currentEndLineTrans.localPosition = new Vector3((float)((frame_timeline_end - (double)_record_current_start / freq * 1000000) / barGraphRef.timeScale), 0f, 0f);
             currentEndTextTrans.localPosition = new Vector3(currentEndLineTrans.localPosition.x + 5f, -10f, 0f);
 
             rightBgTrans.localPosition = new Vector3(currentEndLineTrans.localPosition.x, 0f, 0f);
-            rightBgTrans.sizeDelta = new Vector3((float)((double)(rectTrans.rect.width * barGraphRef.timeScale - (frame_timeline_end - _record_current_start)) / barGraphRef.timeScale), 0f, 0f);
+            rightBgTrans.sizeDelta = new Vector3((float)((double)(rectTrans.rect.width * barGraphRef.timeScale - (frame_timeline_end - (double)_record_current_start / freq * 1000000)) / barGraphRef.timeScale), 0f, 0f);
 
             currentEndLineImage.enabled = true;
             rightBgImage.enabled = true;
