@@ -24,6 +24,12 @@ public class ThreadSystemTests
             }
             Assert.Equal(3, frames.ran.Select(r => r.frame).Distinct().Count());
             Assert.All(workers, w => Assert.Equal(0, w.frameErrorCount));
+
+            var old = workers[0].thread;
+            workers[0].Start(); // a restart ends the old thread first
+            Assert.False(old.IsAlive);
+            frames.Run(1);
+            Assert.Equal(new[] { 0, 1, 2, 3 }, frames.ran.Where(r => r.frame == 4 && r.taskIndex == 3).Select(r => r.ordinal).OrderBy(o => o));
         }
         Assert.All(workers, w => Assert.False(w.thread.IsAlive));
     }
@@ -106,6 +112,19 @@ public class ThreadSystemTests
         Assert.True(t2.Join(1000)); // a cancelled token ends the wait
         barrier.SpinWaitSignal(-1, 2, quit, out var signaled);
         Assert.False(signaled);
+
+        // a signal below the value waited for is consumed, and the participant waits on for the next
+        barrier = new HybridBarrier(0, 0, 1, 1);
+        barrier.EnableParticipant(2);
+        quit = new CancellationTokenSource();
+        t2 = new Thread(() => got2 = barrier.SpinWaitSignal(5, 2, quit, out _));
+        t2.Start();
+        Assert.True(barrier.WaitParticipants(quit));
+        barrier.Signal(3);
+        Assert.True(barrier.WaitParticipants(new CancellationTokenSource(1000)));
+        barrier.Signal(7);
+        Assert.True(t2.Join(1000));
+        Assert.Equal(7, got2);
     }
 
     [Fact]
@@ -116,12 +135,14 @@ public class ThreadSystemTests
         Assert.True(ParallelUtils.CalculateWorkSegment(0, 3, 10, 5, out start, out end));
         Assert.Equal((13, 15), (start, end));
         Assert.False(ParallelUtils.CalculateWorkSegment(9, 3, 10, 5, out start, out end)); // past the end
-        Assert.Equal((25, 25), (start, end));
+        Assert.Equal((15, 15), (start, end)); // the range ends at cursor + offset
 
         Assert.True(ParallelUtils.CalculateWorkSegmentOldFunction(0, 10, 2, 1, 3, out start, out end));
         Assert.Equal((6, 8), (start, end));
         Assert.True(ParallelUtils.CalculateWorkSegmentOldFunction(0, 10, 2, 2, 3, out start, out end));
         Assert.Equal((9, 9), (start, end)); // clamped to the last work item
+        Assert.True(ParallelUtils.CalculateWorkSegmentOldFunction(5, 10, 2, 2, 3, out start, out end));
+        Assert.Equal((14, 14), (start, end)); // the last item of work that starts at 5
     }
 
     [Fact]

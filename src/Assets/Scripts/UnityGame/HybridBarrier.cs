@@ -78,7 +78,14 @@ public class HybridBarrier
     {
         var generation = Volatile.Read(ref m_generation);
         if (participantIndex >= 0)
+        {
+            if (generation > m_consumed[participantIndex] && value >= 0 && Volatile.Read(ref m_value) < value)
+            {   // a smaller value: consumed, and back to wait for the next signal
+                Volatile.Write(ref m_arrived[participantIndex], m_consumed[participantIndex] = generation);
+                if (Volatile.Read(ref m_blocked) > 0) SpinWaitSignal();
+            }
             return generation > m_consumed[participantIndex] && (value < 0 || Volatile.Read(ref m_value) >= value);
+        }
         for (int i = 0; i < m_enabled.Length; i++)
             if (m_enabled[i] && Volatile.Read(ref m_arrived[i]) != generation) return false;
         return true;

@@ -13,9 +13,9 @@ public static class ParallelUtils
         _workStart += (_threadOrdinal - 1) * (_threadCount - 1);
 
         _workEnd = _workStart + _threadCount - 1;
-        _workEnd = Mathf.Min(_workEnd, _workCursor + _workCursorOffset + _workCursor);
+        _workEnd = Mathf.Min(_workEnd, _workCursor + _workCursorOffset);
 
-        _workStart = Mathf.Min(_workStart, _workCursor + _workCursorOffset + _workCursor);
+        _workStart = Mathf.Min(_workStart, _workCursor + _workCursorOffset);
 
         return _workStart != _workEnd;
     }
@@ -49,8 +49,8 @@ public static class ParallelUtils
         int threadChunks;
         if (_threadOrdinal == 0)
         {
-            // Main thread: base chunks + additional chunks
-            threadChunks = (totalChunks / _threadCount) + mainAdditionalChunks;
+            // Main thread: the additional chunks, ahead of the workers' ones
+            threadChunks = mainAdditionalChunks;
         }
         else
         {
@@ -75,7 +75,7 @@ public static class ParallelUtils
         }
 
         // Apply boundary checks
-        _end = Mathf.Min(_end, _totalWorkCount - 1);
+        _end = Mathf.Min(_end, _workStartIdx + _totalWorkCount - 1);
 
         // Return true if this thread has valid work to do
         return _start <= _end;

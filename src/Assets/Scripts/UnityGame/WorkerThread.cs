@@ -11,6 +11,7 @@ public class WorkerThread
     [FieldOffset(  8)] public Thread thread;
     [FieldOffset( 16)] public object context;
     [FieldOffset( 24)] public volatile int running;
+    [FieldOffset( 32)] public CancellationTokenSource quitTokenSource; // the manager's quit, or this worker's End
 
     [FieldOffset( 40)] public int threadIndex;
     [FieldOffset( 44)] public int threadOrdinal;
@@ -50,6 +51,7 @@ public class WorkerThread
         if (this != TaskManager.instance.threadManager.GetWorkerThread(threadIndex)) UnityEngine.Debug.LogError("?Why are you here!!?");
         if (0 <= threadOrdinal) End();
         running = 1;
+        quitTokenSource = CancellationTokenSource.CreateLinkedTokenSource(manager.quitTokenSource.Token);
 
         thread = new Thread(Run);
         thread.Start();
@@ -60,6 +62,7 @@ public class WorkerThread
         if (this != TaskManager.instance.threadManager.GetWorkerThread(threadIndex)) UnityEngine.Debug.LogError("?Why are you here!!?");
         if (threadOrdinal < 0 || thread == null) return;
         running = 0;
+        quitTokenSource.Cancel();
 
         manager.frameBarrier.SpinWaitSignal();
         manager.phaseBarrier.SpinWaitSignal();
@@ -90,7 +93,7 @@ public class WorkerThread
         if (this != TaskManager.instance.threadManager.GetWorkerThread(threadIndex)) UnityEngine.Debug.LogError("?Why are you here!!?");
         ThreadManagerHelper.RegisterCurrentThread();
 
-        var sp = manager.quitTokenSource;
+        var sp = quitTokenSource;
         HybridBarrier fb = manager.frameBarrier;
         HybridBarrier pb = manager.phaseBarrier;
         var TASKINDEX_ACTIVE_LAST = TaskManager.TASKINDEX_ACTIVE_LAST;
