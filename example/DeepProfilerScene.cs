@@ -6,7 +6,7 @@ public static class DeepProfilerScene
 {
     static T Make<T>(string name, Transform parent, float x, float y, float width, float height) where T : Component, new()
     {
-        var go = new GameObject(name);
+        var go = new GameObject(name, typeof(RectTransform));
         var rect = go.GetComponent<RectTransform>();
         rect.SetParent(parent);
         rect.localPosition = new Vector3(x, y, 0);

@@ -46,6 +46,11 @@ public class ProfilerTests
         Input.mouseScrollDelta = new Vector2(0, 0);
 
         g.timeStart = 0;
+        Input.mouseButtonsDown.Add(0);
+        Input.axes["Mouse X"] = 100; // dragging towards the past
+        p.window.LateUpdate();
+        Assert.Equal(0, g.timeStart);
+        Input.axes.Clear();
         Input.keysHeld.Add(KeyCode.LeftArrow);
         p.window.LateUpdate();
         Assert.Equal(0, g.timeStart);
@@ -76,7 +81,10 @@ public class ProfilerTests
         var g = p.barGraph;
         g.timeScale = 100;
         var logic = p.model.funcMap[p.model.cur_model_frame_index].Values.First(f => f.name == "Logic");
+        g.barRenderer.highlightBlockRect.sizeDelta = new Vector2(0, 16);
+        g.barRenderer.highlightBlockRect.localPosition = new Vector3(0, -40, 0);
         p.Hover(p.Us((logic.start + logic.end) / 2));
+        Assert.Equal(16, g.barRenderer.highlightBlockRect.sizeDelta.y); // the block keeps its height
         Assert.Same(logic, g.highlightEntry);
         Assert.StartsWith("Name: Logic, BlockIndex: 1, TimeCost: ", g.hoverTipText.text);
         Assert.True(g.hoverTipRect.gameObject.activeSelf);
@@ -92,10 +100,13 @@ public class ProfilerTests
         g.timeScale = 100;
         var frame = p.model.talentsDataMap[p.model.cur_model_frame_index].Values.Single();
         var funcs = p.model.funcMap[p.model.cur_model_frame_index].Values;
+        g.barRenderer.highlightBlockRect.sizeDelta = new Vector2(0, 16);
+        g.barRenderer.highlightBlockRect.localPosition = new Vector3(0, -40, 0);
         p.Hover(p.Us((frame.begin + funcs.Min(f => f.start)) / 2)); // before the first task
         Assert.Same(frame, g.barRenderer.desc.mousePickResult);
         Assert.Equal($"Name: Frame {p.frames.tm.frameCounter}, BlockIndex: {frame.entryIndex}", g.hoverTipText.text);
         Assert.Equal(frame.name, g.barRenderer.highlightBlockText.GetComponent<UnityEngine.UI.Text>().text);
+        Assert.Equal(16, g.barRenderer.highlightBlockRect.sizeDelta.y); // the block keeps its height
 
         p.Hover(p.Us(frame.end) + 1000); // after the frame: nothing there
         Assert.Null(g.barRenderer.desc.mousePickResult);
@@ -138,6 +149,7 @@ public class ProfilerTests
         var sum = p.model.funcMap.Take(p.model.cur_model_frame_index + 1).SelectMany(frame => frame.Values).Sum(f => (float)((f.end - f.start) * p.model.invFreq * 1e6));
         Assert.Equal(sum, infos.timeCostsTotalFrame[(int)DPEntryType.FUNC], 3);
         Assert.Equal(sum, infos.timeCostsTotalFrame[(int)DPEntryType.ALL_THREADS_EXECUTION], 3);
+        Assert.Equal(sum, infos.timeCostsSummaryFrame[(int)DPEntryType.ALL_THREADS_EXECUTION], 3);
         Assert.Equal(sum / 300, infos.timeCostsTotalAve[(int)DPEntryType.FUNC], 3);
         Assert.Equal($"{sum / 300 / 1000:F3} ms", infos.legendEnties[(int)DPEntryType.FUNC].timeCostText.text.Split(" (")[0]);
         var frameMs = (p.model.current_end_frame_event_time - p.model.current_start_frame_event_time) * p.model.invFreq * 1000;
@@ -153,6 +165,13 @@ public class ProfilerTests
         infos.CancelEntriesHighlight();
         Assert.False(entry.highlight);
         Assert.Null(infos.highlightLegend);
+
+        // the processors' running time of a frame, in us: the whole, and per processor
+        p.frames.onTask = (taskIndex, ordinal) => { for (var sw = System.Diagnostics.Stopwatch.StartNew(); taskIndex == 3 && ordinal == 0 && sw.ElapsedMilliseconds < 50;) { } };
+        p.Frame();
+        const int kernel = (int)DPEntryType.KERNELSPACE_OVERAHEAD;
+        Assert.InRange(infos.timeCostsSummaryFrame[kernel], 10000, 1e6);
+        Assert.Equal(infos.timeCostsSummaryFrame[kernel] / p.model.cpu_time_time.Length, infos.timeCostsMaxFrame[kernel], 1.0);
     }
 
     [Fact]
@@ -175,12 +194,19 @@ public class ProfilerTests
         ratio.RefreshTimeCostText(3f);
         Assert.Equal("3.000", ratio.timeCostText.text);
 
-        var pos = func.rectTrans.GetMouseInPos();
-        Input.mousePosition = new Vector3(pos.x + 5, pos.y + 5, 0);
+        func.rectTrans.pivot = new Vector2(1, 1); // the rect lies left of and below its position
+        float x = 0, y = 0;
+        for (Transform t = func.rectTrans; t != null; t = t.parent) { x += t.localPosition.x; y += t.localPosition.y; }
+        Input.mousePosition = new Vector3(x - 5, y - 5, 0);
         p.window.LateUpdate();
         Assert.True(func.type.highlight);
         Assert.Same(func.type, p.window.infos.hoverLegend);
         Assert.False(ratio.type.highlight);
+
+        func.SetHighlight(true);
+        Assert.Same(func.type, p.window.infos.highlightLegend);
+        func.SetHighlight(false);
+        Assert.Null(p.window.infos.highlightLegend);
     }
 
     [Fact]
@@ -198,10 +224,16 @@ public class ProfilerTests
         Assert.Equal("Ave(1800 Frame)", infos.summaryTexts[0].text);
         settings.timecostComboBox.itemIndex = 1;
         Assert.Equal(0, infos.timeCostsMode);
+        p.window.LateUpdate();
+        Assert.Equal(0, infos.timeCostsMode); // the mode chosen stays
 
         infos.legendEnties[(int)DPEntryType.FUNC].timeCostText.text = "stale";
         settings.aveRefreshBtn.OnPointerClick();
         Assert.NotEqual("stale", infos.legendEnties[(int)DPEntryType.FUNC].timeCostText.text);
+        const int func = (int)DPEntryType.FUNC; // averaged over the window of 1800 frames
+        Assert.Equal(infos.timeCostsTotalFrame[func] / 1800, infos.timeCostsTotalAve[func], 5);
+        Assert.Equal(infos.timeCostsSummaryFrame[func] / 1800, infos.timeCostsSummaryAve[func], 5);
+        Assert.Equal(infos.timeCostsMaxFrame[func], infos.timeCostsMaxAve[func]);
     }
 
     [Fact]
@@ -232,6 +264,10 @@ public class ProfilerTests
     public void WindowDrivesEveryPanelThroughItsLifecycle()
     {
         var p = new ProfilerWindow();
+        var renderer = p.barGraph.barRenderer;
+        p.barGraph.timeScale = 100;
+        p.Hover(p.Us(p.model.funcMap[p.model.cur_model_frame_index][0].start));
+        Assert.True(renderer.highlightBlockRect.gameObject.activeSelf);
         var panels = new ManualBehaviour[] { p.barGraph, p.window.barsSection, p.window.bottomPanel, p.window.infos, p.window.settings };
         Assert.Same(p.window.infos, p.window.bottomPanel.infos);
         Assert.Same(p.window.settings, p.window.bottomPanel.settings);
@@ -239,6 +275,7 @@ public class ProfilerTests
         Assert.Same(p.barGraph, p.barGraph.barRenderer.barGraph);
         p.window.OnDisable();
         Assert.All(panels, panel => Assert.False(panel.active));
+        Assert.False(renderer.highlightBlockRect.gameObject.activeSelf); // released on close
         Assert.False(p.frames.tm.samplePerformanceCounters);
         p.window.OnDestroy();
         Assert.All(panels, panel => Assert.False(panel.created || panel.inited));

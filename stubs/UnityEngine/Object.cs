@@ -51,11 +51,11 @@ namespace UnityEngine
         internal List<Component> m_components = new List<Component>();
         public bool activeSelf = true;
 
-        // Every object of this stand-in is a UI object: it starts with a RectTransform.
-        public GameObject(string name)
+        // Starts with a Transform, or with a RectTransform where one is asked for (a UI object).
+        public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            AddComponent<RectTransform>();
+            if (Array.IndexOf(components, typeof(RectTransform)) >= 0) AddComponent<RectTransform>(); else AddComponent<Transform>();
         }
 
         public Transform transform => (Transform)m_components[0];
@@ -114,10 +114,11 @@ namespace UnityEngine
         }
     }
 
-    // Anchored at its lower-left corner, so rect is (0, 0, sizeDelta).
+    // Its position is its pivot's; rect is the rect around it, (0, 0, sizeDelta) for the default pivot at the lower-left corner.
     public class RectTransform : Transform
     {
         public Vector2 sizeDelta;
-        public Rect rect => new Rect(0, 0, sizeDelta.x, sizeDelta.y);
+        public Vector2 pivot;
+        public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
     }
 }

@@ -13,7 +13,7 @@ public static class RectTransformExtensions {
     // The rect's lower-left corner on screen
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static Vector2 GetMouseInPos(this RectTransform rectTrans) {
-        var pos = new Vector2(0, 0);
+        var pos = new Vector2(rectTrans.rect.x, rectTrans.rect.y);
         for (Transform t = rectTrans; t != null; t = t.parent) {
             pos.x += t.localPosition.x;
             pos.y += t.localPosition.y;

@@ -64,7 +64,7 @@ public class DeepProfilerBarRenderer {
     public UIDeepProfilerBarGraph barGraph;
     public DeepProfilerBarRenderableDesc _desc = new DeepProfilerBarRenderableDesc();
     public DeepProfilerFrameGraphDesc frameGraphDesc = new DeepProfilerFrameGraphDesc();
-    public RectTransform highlightBlockRect = new GameObject("HighlightBlock").GetComponent<RectTransform>();
+    public RectTransform highlightBlockRect = new GameObject("HighlightBlock", typeof(RectTransform)).GetComponent<RectTransform>();
     public UILanguageText highlightBlockText;
     public GameObject entryHoverElement = new GameObject("EntryHover");
 

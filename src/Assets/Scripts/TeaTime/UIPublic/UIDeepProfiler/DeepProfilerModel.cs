@@ -26,8 +26,8 @@ public class DeepProfilerModel {
     public long[] frame_event_time = new long[kFrameSlotCount + 1]; // a slot's frame from [slot] to [slot + 1]
     public Dictionary<int, DPEntryFunc>[] funcMap = new Dictionary<int, DPEntryFunc>[kFrameSlotCount];
     public Dictionary<int, DPEntryTalent>[] talentsDataMap = new Dictionary<int, DPEntryTalent>[kFrameSlotCount];
-    public double[] per_core_running_cost_sum = new double[kFrameSlotCount]; // us the processors ran in the frame
-    public double[] per_core_running_cost_sum_overall = new double[kFrameSlotCount]; // us of it in user space
+    public double[] per_core_running_cost_sum = new double[kFrameSlotCount]; // ticks the processors ran in the frame
+    public double[] per_core_running_cost_sum_overall = new double[kFrameSlotCount]; // ticks of it in user space
     public long prev_end_frame_event_time;
     public long current_start_frame_event_time;
     public long current_end_frame_event_time;
@@ -89,8 +89,8 @@ public class DeepProfilerModel {
 
         if (tm != null && tm.samplePerformanceCounters && tm.frameCounter != m_lastFrameCounter) {
             TakeFrame(tm);
-            per_core_running_cost_sum[cur_model_frame_index] = busyUs;
-            per_core_running_cost_sum_overall[cur_model_frame_index] = userUs;
+            per_core_running_cost_sum[cur_model_frame_index] = busyUs * freq / 1e6;
+            per_core_running_cost_sum_overall[cur_model_frame_index] = userUs * freq / 1e6;
             ManualBehaviour.DispatchEvent(EUIEvent.UIDPEntriesInModel);
         }
 

@@ -107,6 +107,7 @@ public class UIDeepProfilerBarGraph : ManualBehaviour {
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void _OnClose() {
+        barRenderer.Release();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -173,6 +174,9 @@ public class UIDeepProfilerBarGraph : ManualBehaviour {
             }
             if (isDragging) {
                 timeStart = timeStart - OSInput.GetMouseScrollDelta().y * timeScale * mouseWheelSens;
+                if (timeStart < 0) {
+                    timeStart = 0;
+                }
             }
 
             // Mouse Wheel
@@ -269,7 +273,7 @@ public class UIDeepProfilerBarGraph : ManualBehaviour {
                 double startTime = (double)func.start / barRenderer.barGraph.profiler.freq * 1000000;
                 double endTime = (double)(func.start + func.length) / barRenderer.barGraph.profiler.freq * 1000000;
                 barRenderer.highlightBlockRect.localPosition = new Vector3(barsSection.rectTrans.rect.width * (float)((startTime - timeStart) / timeScale / barsSection.rectTrans.rect.width), barRenderer.highlightBlockRect.localPosition.y, barRenderer.highlightBlockRect.localPosition.z);
-                barRenderer.highlightBlockRect.sizeDelta = new Vector2(barsSection.rectTrans.rect.width * (float)((endTime - startTime) / timeScale / barsSection.rectTrans.rect.width), barRenderer.highlightBlockRect.localPosition.y);
+                barRenderer.highlightBlockRect.sizeDelta = new Vector2(barsSection.rectTrans.rect.width * (float)((endTime - startTime) / timeScale / barsSection.rectTrans.rect.width), barRenderer.highlightBlockRect.sizeDelta.y);
                 barRenderer.highlightBlockText.SetText(func.name);
             } else if (barRenderer.desc.mousePickResult.entryType == DPEntryType.TALENT) {
                 barRenderer.highlightBlockRect.gameObject.SetActive(true);
@@ -278,7 +282,7 @@ public class UIDeepProfilerBarGraph : ManualBehaviour {
                 double startTime = (double)talent.begin / barRenderer.barGraph.profiler.freq * 1000000;
                 double endTime = (double)(talent.end) / barRenderer.barGraph.profiler.freq * 1000000;
                 barRenderer.highlightBlockRect.localPosition = new Vector3(barsSection.rectTrans.rect.width * (float)((startTime - timeStart) / timeScale / barsSection.rectTrans.rect.width), barRenderer.highlightBlockRect.localPosition.y, barRenderer.highlightBlockRect.localPosition.z);
-                barRenderer.highlightBlockRect.sizeDelta = new Vector2(barsSection.rectTrans.rect.width * (float)((endTime - startTime) / timeScale / barsSection.rectTrans.rect.width), barRenderer.highlightBlockRect.localPosition.y);
+                barRenderer.highlightBlockRect.sizeDelta = new Vector2(barsSection.rectTrans.rect.width * (float)((endTime - startTime) / timeScale / barsSection.rectTrans.rect.width), barRenderer.highlightBlockRect.sizeDelta.y);
                 barRenderer.highlightBlockText.SetText(talent.name);
             }
         } else {

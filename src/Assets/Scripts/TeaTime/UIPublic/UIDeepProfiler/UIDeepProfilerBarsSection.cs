@@ -107,9 +107,9 @@ public class UIDeepProfilerBarsSection : ManualBehaviour {
         prevEndLineTrans.localPosition = new Vector3((float)((double)(_record_prev_end - _record_current_start) / freq * 1000000) / (float)barGraphRef.timeScale, 0f, 0f);
         prevEndTextTrans.localPosition = new Vector3(prevEndLineTrans.localPosition.x + 5f, -10f, 0f);
         leftBgTrans.localPosition = new Vector3(0f, 0f, 0f);
-        leftBgTrans.sizeDelta = new Vector3((float)((double)(_record_current_start - barGraphRef.timeStart * 1000) / freq * 1000000) / (float)barGraphRef.timeScale, 0f, 0f);
+        leftBgTrans.sizeDelta = new Vector3((float)((double)_record_current_start / freq * 1000000 - barGraphRef.timeStart) / (float)barGraphRef.timeScale, 0f, 0f);
 
-        if ((double)(_record_current_end - barGraphRef.timeStart * 1000) / freq * 1000000 < rectTrans.rect.width * barGraphRef.timeScale) {
+        if ((double)_record_current_end / freq * 1000000 - barGraphRef.timeStart < rectTrans.rect.width * barGraphRef.timeScale) {
             var frame_timeline_end = (double)(_record_current_end) / freq * 1000000;
             currentEndLineTrans.localPosition = new Vector3((float)((frame_timeline_end - (double)_record_current_start / freq * 1000000) / barGraphRef.timeScale), 0f, 0f);
             currentEndTextTrans.localPosition = new Vector3(currentEndLineTrans.localPosition.x + 5f, -10f, 0f);

@@ -235,12 +235,13 @@ public partial class UIDeepProfilerInfos : ManualBehaviour {
 
         foreach (var type in model.kOrdinalDescArray) {
             timeCostsTotalFrame[(int)DPEntryType.ALL_THREADS_EXECUTION] += timeCostsSummaryFrame[(int)type];
+            timeCostsSummaryFrame[(int)DPEntryType.ALL_THREADS_EXECUTION] += timeCostsSummaryFrame[(int)type];
         }
 
         var pcrc_sum = model.per_core_running_cost_sum[model.cur_model_frame_index];
-        timeCostsTotalFrame[(int)DPEntryType.KERNELSPACE_OVERAHEAD] = (float)pcrc_sum - (float)(model.per_core_running_cost_sum_overall[model.cur_model_frame_index % model.posBuffer.Length]);
-        timeCostsMaxFrame[(int)DPEntryType.KERNELSPACE_OVERAHEAD] = (float)(pcrc_sum) / (float)(model.invFreq) * (float)1e6 / model.cpu_time_time.Length;
-        timeCostsSummaryFrame[(int)DPEntryType.KERNELSPACE_OVERAHEAD] = (float)pcrc_sum;
+        timeCostsTotalFrame[(int)DPEntryType.KERNELSPACE_OVERAHEAD] = (float)((pcrc_sum - model.per_core_running_cost_sum_overall[model.cur_model_frame_index % model.posBuffer.Length]) * model.invFreq * 1e6);
+        timeCostsMaxFrame[(int)DPEntryType.KERNELSPACE_OVERAHEAD] = (float)(pcrc_sum) * (float)(model.invFreq) * (float)1e6 / model.cpu_time_time.Length;
+        timeCostsSummaryFrame[(int)DPEntryType.KERNELSPACE_OVERAHEAD] = (float)(pcrc_sum * model.invFreq * 1e6);
 
         timeCostsTotalFrame[(int)DPEntryType.MACHINE_SPECIAL_OVERHEAD] = profiler_gap_cost - timeCostsTotalFrame[(int)DPEntryType.ALL_THREADS_EXECUTION];
         timeCostsMaxFrame[(int)DPEntryType.MACHINE_SPECIAL_OVERHEAD] = profiler_gap_cost - timeCostsSummaryFrame[(int)DPEntryType.ALL_THREADS_EXECUTION];
@@ -252,9 +253,11 @@ public partial class UIDeepProfilerInfos : ManualBehaviour {
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SlideAverage() {
-        float ratio = 1.0f / 300;
+        float ratio = 1.0f / aveFrame;
         for (var i = 0; i < DPEntryLength; i++) {
-            timeCostsTotalAve[i] = timeCostsSummaryAve[i] = timeCostsMaxAve[i] = timeCostsTotalFrame[i] * ratio;
+            timeCostsTotalAve[i] = timeCostsTotalFrame[i] * ratio;
+            timeCostsSummaryAve[i] = timeCostsSummaryFrame[i] * ratio;
+            timeCostsMaxAve[i] = timeCostsMaxFrame[i];
         }
     }
 

@@ -75,7 +75,7 @@ public class UIDeepProfilerLegendEntry : MonoBehaviour {
             }
             infosRef.hoverLegend = type;
         } else {
-            if (!type.highlight) {
+            if (!type.highlight && infosRef.hoverLegend == type) {
                 infosRef.timeCostsMode = -1;
             }
         }
@@ -83,7 +83,7 @@ public class UIDeepProfilerLegendEntry : MonoBehaviour {
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetHighlight(bool highlight) {
-        infosRef.highlightLegend = type;
+        infosRef.highlightLegend = highlight ? type : null;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
