@@ -72,19 +72,19 @@ public class TaskManager
     public void TriggerTaskProcess()
     {
         var tm = threadManager;
-        var sp = tm.quitTokenSource;
+        var quit = tm.quitTokenSource;
         var taskCount = this.taskCount;
-        tm.frameBarrier.WaitParticipants(sp);
+        tm.frameBarrier.WaitParticipants(quit);
         var frameNumber = ++tm.frameCounter;
         tm.frameBarrier.Signal(frameNumber);
         for (int taskIndex = 0; taskIndex < taskCount; taskIndex++)
         {
-            tm.phaseBarrier.WaitParticipants(sp);
+            tm.phaseBarrier.WaitParticipants(quit);
             tm.phaseBarrier.Signal(frameNumber * taskCount + taskIndex);
             tm.BeginSamplePerformanceCounter(taskIndex);
             tm.OnTaskLogic(taskIndex, 0, tm.enabledWorkerThreadCount);
             tm.EndSamplePerformanceCounter(taskIndex);
         }
-        tm.frameBarrier.WaitParticipants(sp);
+        tm.frameBarrier.WaitParticipants(quit);
     }
 }

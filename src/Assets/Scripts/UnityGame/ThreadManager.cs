@@ -8,8 +8,8 @@ public partial class ThreadManager
 {
     public ThreadManager() { }
 
-    bool m_ftid_assigned = false;
-    long m_main_ftid = 0;
+    bool m_initialized = false;
+    long m_frameCounter = 0;
     CpuTopology m_cpu_topology = null;
     string m_cpu_topology_errors = null;
 
@@ -63,16 +63,16 @@ public partial class ThreadManager
     public bool initialized
     {
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        get { return m_ftid_assigned; }
+        get { return m_initialized; }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        set { m_ftid_assigned = value; }
+        set { m_initialized = value; }
     }
     public long frameCounter
     {
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        get { return m_main_ftid; }
+        get { return m_frameCounter; }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        set { m_main_ftid = value; }
+        set { m_frameCounter = value; }
     }
     public CpuTopology cpuTopology
     {
@@ -436,14 +436,14 @@ public partial class ThreadManager
     {
         var thread = Thread.CurrentThread;
 #if UNITY_STANDALONE
-        using var unity_thread = new UnixThread((ulong)thread.ManagedThreadId);
+        using var unix_thread = new UnixThread((ulong)thread.ManagedThreadId);
         for (int i = 0; i < enabledWorkerThreadCount; i++)
         {
-            unity_thread.pthread_handle = (ulong)workerThreads[i].thread.ManagedThreadId;
-            unity_thread.ResetAffinityMask();
+            unix_thread.pthread_handle = (ulong)workerThreads[i].thread.ManagedThreadId;
+            unix_thread.ResetAffinityMask();
         }
-        unity_thread.pthread_handle = (ulong)thread.ManagedThreadId;
-        unity_thread.ResetAffinityMask();
+        unix_thread.pthread_handle = (ulong)thread.ManagedThreadId;
+        unix_thread.ResetAffinityMask();
         mainThreadAffinityMaskApplied = ThreadAffinityMask.NONE;
 #else
         UnityEngine.Debug.LogError("I didn't implement that!");
@@ -551,11 +551,11 @@ public partial class ThreadManager
         bool isAutoSchedulingAndShift =
             affinityStrategy == ThreadAffinityStrategy.AUTO_THREAD_EXCLUSIVE_SHIFTING ||
             affinityStrategy == ThreadAffinityStrategy.AUTO_THREAD_SHARING_SHIFTING;
-        bool isAutoSchedulingOrCustomAndMask =
+        bool isCustomMasking =
             affinityStrategy == ThreadAffinityStrategy.CUSTOM_MASK ||
             affinityStrategy == ThreadAffinityStrategy.CUSTOM_THREAD_EXCLUSIVE ||
             affinityStrategy == ThreadAffinityStrategy.CUSTOM_THREAD_SHARING;
-        if (isAutoSchedulingAndShift || isAutoSchedulingOrCustomAndMask)
+        if (isAutoSchedulingAndShift || isCustomMasking)
             ++risk;
 
         if (isAutoSchedulingAndShift)

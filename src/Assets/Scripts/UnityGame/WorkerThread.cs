@@ -93,23 +93,23 @@ public class WorkerThread
         if (this != TaskManager.instance.threadManager.GetWorkerThread(threadIndex)) UnityEngine.Debug.LogError("?Why are you here!!?");
         ThreadManagerHelper.RegisterCurrentThread();
 
-        var sp = quitTokenSource;
+        var quit = quitTokenSource;
         HybridBarrier fb = manager.frameBarrier;
         HybridBarrier pb = manager.phaseBarrier;
         var TASKINDEX_ACTIVE_LAST = TaskManager.TASKINDEX_ACTIVE_LAST;
-        while (!sp.IsCancellationRequested)
+        while (!quit.IsCancellationRequested)
         {
-            fb.SpinWaitSignal(-1, participantIndex, sp, out var signaled);
-            if (sp.IsCancellationRequested) break;
+            fb.SpinWaitSignal(-1, participantIndex, quit, out var signaled);
+            if (quit.IsCancellationRequested) break;
             var frameNumber = manager.frameCounter;
             var taskCount = TaskManager.instance.taskCount;
 
             long barrierResult = -1;
             int curTaskIndex = 0;
-            while (!sp.IsCancellationRequested && curTaskIndex != TASKINDEX_ACTIVE_LAST)
+            while (!quit.IsCancellationRequested && curTaskIndex != TASKINDEX_ACTIVE_LAST)
             {
-                barrierResult = pb.SpinWaitSignal(-1, participantIndex, sp, out _);
-                if (sp.IsCancellationRequested) break;
+                barrierResult = pb.SpinWaitSignal(-1, participantIndex, quit, out _);
+                if (quit.IsCancellationRequested) break;
                 if(barrierResult != frameNumber * taskCount + curTaskIndex)
                 {
                     ++frameErrorCount;
