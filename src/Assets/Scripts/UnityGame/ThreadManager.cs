@@ -296,7 +296,7 @@ public partial class ThreadManager
     {
         if (this != TaskManager.instance.threadManager) UnityEngine.Debug.LogError("?Why are you here!!?");
 
-        m_cpu_topology = CpuInfoClient.GetCpuTopology(out var not_used_1, out var not_used_2, out m_cpu_topology_errors);
+        m_cpu_topology = CpuInfoClient.GetCpuTopology(out _, out _, out m_cpu_topology_errors);
     }
     public int firstCpuProcessorIndex
     {
@@ -499,7 +499,7 @@ public partial class ThreadManager
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         get
         {
-            var cpuTopology = CpuInfoClient.GetCpuTopology(out var not_used_1, out var not_used_2, out var cpu_topology_errors);
+            var cpuTopology = CpuInfoClient.GetCpuTopology(out _, out _, out _);
             return CalculateSuggestedWorkerThreadCount(cpuTopology, ThreadAffinityStrategy.AUTO_THREAD_SHARING) + 1;
         }
     }
@@ -650,8 +650,7 @@ public partial class ThreadManager
         }
         else if (taskIndex == 2)
         {
-            WorkerThread wt;
-            for (; ; ) { TaskManager.Relax(); if ((wt = TaskManager.instance.threadManager.workerThreads[0]).runningProcessorIndex == this.currentRunningProcessorIndex || this.currentRunningProcessorIndex < 0) break; }
+            for (; ; ) { TaskManager.Relax(); if (TaskManager.instance.threadManager.workerThreads[0].runningProcessorIndex == this.currentRunningProcessorIndex || this.currentRunningProcessorIndex < 0) break; }
             workerThreads[0].BeginSamplePerformanceCounter(TaskManager.TASKINDEX_WORKERS_LAST);
         }
         taskIndex -= 1;
@@ -671,8 +670,7 @@ public partial class ThreadManager
         }
         else if (taskIndex == 1)
         {
-            WorkerThread wt;
-            for (; ; ) { TaskManager.Relax(); if ((wt = TaskManager.instance.threadManager.workerThreads[0]).runningProcessorIndex == this.currentRunningProcessorIndex || this.currentRunningProcessorIndex < 0) break; }
+            for (; ; ) { TaskManager.Relax(); if (TaskManager.instance.threadManager.workerThreads[0].runningProcessorIndex == this.currentRunningProcessorIndex || this.currentRunningProcessorIndex < 0) break; }
             workerThreads[0].EndSamplePerformanceCounter(TaskManager.TASKINDEX_WORKERS_LAST);
         }
         taskIndex -= 1; if (taskIndex < 0) taskIndex += TaskManager.instance.taskCount;
@@ -690,8 +688,7 @@ public partial class ThreadManager
         }
         else if (taskIndex == 1)
         {
-            WorkerThread wt;
-            for (; ; ) { TaskManager.Relax(); if ((wt = TaskManager.instance.threadManager.workerThreads[0]).runningProcessorIndex == this.currentRunningProcessorIndex || this.currentRunningProcessorIndex < 0) break; }
+            for (; ; ) { TaskManager.Relax(); if (TaskManager.instance.threadManager.workerThreads[0].runningProcessorIndex == this.currentRunningProcessorIndex || this.currentRunningProcessorIndex < 0) break; }
             workerThreads[0].BeginSamplePerformanceCounter(TaskManager.TASKINDEX_WORKERS_LAST);
         }
         taskIndex -= 1; if (taskIndex < 0) taskIndex += TaskManager.instance.taskCount;
@@ -710,8 +707,7 @@ public partial class ThreadManager
         }
         else if (taskIndex == 1)
         {
-            WorkerThread wt;
-            for (; ; ) { TaskManager.Relax(); if ((wt = TaskManager.instance.threadManager.workerThreads[0]).runningProcessorIndex == this.currentRunningProcessorIndex || this.currentRunningProcessorIndex < 0) break; }
+            for (; ; ) { TaskManager.Relax(); if (TaskManager.instance.threadManager.workerThreads[0].runningProcessorIndex == this.currentRunningProcessorIndex || this.currentRunningProcessorIndex < 0) break; }
             workerThreads[0].EndSamplePerformanceCounter(TaskManager.TASKINDEX_WORKERS_LAST);
         }
         taskIndex -= 1; if (taskIndex < 0) taskIndex += TaskManager.instance.taskCount;

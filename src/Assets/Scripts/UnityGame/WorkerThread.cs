@@ -99,7 +99,7 @@ public class WorkerThread
         var TASKINDEX_ACTIVE_LAST = TaskManager.TASKINDEX_ACTIVE_LAST;
         while (!quit.IsCancellationRequested)
         {
-            fb.SpinWaitSignal(-1, participantIndex, quit, out var signaled);
+            fb.SpinWaitSignal(-1, participantIndex, quit, out _);
             if (quit.IsCancellationRequested) break;
             var frameNumber = manager.frameCounter;
             var taskCount = TaskManager.instance.taskCount;

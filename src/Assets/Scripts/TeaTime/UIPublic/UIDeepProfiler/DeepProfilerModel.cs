@@ -39,7 +39,6 @@ public class DeepProfilerModel {
     public float[] cpu_time_time;
     public float[] cpu_time_time_overall;
     public float per_core_runnable_time;
-    public float per_core_sleep_time;
     public float per_core_uninterruptible_sleep_time;
     public float per_core_interruptible_sleep_time;
 
@@ -64,7 +63,6 @@ public class DeepProfilerModel {
         cpu_time_time_overall = m_lastCpuTicks.Select(t => (float)Busy(t) * 10).ToArray();
         per_core_interruptible_sleep_time = m_lastCpuTicks.Sum(t => t[3]) * 10f;
         per_core_uninterruptible_sleep_time = m_lastCpuTicks.Sum(t => t[4]) * 10f;
-        per_core_sleep_time = per_core_interruptible_sleep_time + per_core_uninterruptible_sleep_time;
         m_lastRunnableUs = ReadRunnableUs();
         per_core_runnable_time = m_lastRunnableUs / 1000f;
     }
@@ -99,7 +97,6 @@ public class DeepProfilerModel {
             per_core_interruptible_sleep_time += (cpuTicks[cpu][3] - m_lastCpuTicks[cpu][3]) * 10f;
             per_core_uninterruptible_sleep_time += (cpuTicks[cpu][4] - m_lastCpuTicks[cpu][4]) * 10f;
         }
-        per_core_sleep_time = per_core_interruptible_sleep_time + per_core_uninterruptible_sleep_time;
         per_core_runnable_time += (runnableUs - m_lastRunnableUs) / 1000f;
         m_lastCpuTicks = cpuTicks;
         m_lastRunnableUs = runnableUs;

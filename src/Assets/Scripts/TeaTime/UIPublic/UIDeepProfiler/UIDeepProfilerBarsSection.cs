@@ -115,7 +115,7 @@ public class UIDeepProfilerBarsSection : ManualBehaviour {
             currentEndTextTrans.localPosition = new Vector3(currentEndLineTrans.localPosition.x + 5f, -10f, 0f);
 
             rightBgTrans.localPosition = new Vector3(currentEndLineTrans.localPosition.x, 0f, 0f);
-            rightBgTrans.sizeDelta = new Vector3((float)((double)(rectTrans.rect.width * barGraphRef.timeScale - (frame_timeline_end - (double)_record_current_start / freq * 1000000)) / barGraphRef.timeScale), 0f, 0f);
+            rightBgTrans.sizeDelta = new Vector3((float)((rectTrans.rect.width * barGraphRef.timeScale - (frame_timeline_end - (double)_record_current_start / freq * 1000000)) / barGraphRef.timeScale), 0f, 0f);
 
             currentEndLineImage.enabled = true;
             rightBgImage.enabled = true;

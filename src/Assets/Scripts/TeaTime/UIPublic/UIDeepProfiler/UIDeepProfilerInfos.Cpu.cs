@@ -24,7 +24,6 @@ public partial class UIDeepProfilerInfos {
         System.Array.Clear(timeCostsSummaryFrame);
         System.Array.Clear(model.cpu_time_time_overall);
         model.per_core_runnable_time = 0;
-        model.per_core_sleep_time = 0;
         model.per_core_uninterruptible_sleep_time = 0;
         model.per_core_interruptible_sleep_time = 0;
     }

@@ -149,7 +149,6 @@ public partial class UIDeepProfilerInfos : ManualBehaviour {
         const string interruptible_sleep = "Interruptible Sleep";
         float runningTime = 0f;
         float runnableTime = model.per_core_runnable_time;
-        float sleepTime = 0f;
         float uninterruptible_sleepTime = 0f;
         float interruptible_sleepTime = 0f;
 
@@ -159,10 +158,7 @@ public partial class UIDeepProfilerInfos : ManualBehaviour {
 
         runningTime /= 1000;
 
-        sleepTime = model.per_core_sleep_time / 1000;
-
         runnableTime /= 1000;
-        sleepTime = (model.per_core_sleep_time) / 1000;
         uninterruptible_sleepTime = (model.per_core_uninterruptible_sleep_time) / 1000;
         interruptible_sleepTime = (model.per_core_interruptible_sleep_time) / 1000;
 

@@ -122,12 +122,12 @@ public class UIDeepProfilerSettings : ManualBehaviour {
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnAveComboBoxItemIndexChange() {
-        infosRef.OnSetWindowSize((aveComboBox.items[aveComboBox.itemIndex] as UIComboBox.Item).value);
+        infosRef.OnSetWindowSize(aveComboBox.items[aveComboBox.itemIndex].value);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnTimecostComboBoxItemIndexChange() {
-        infosRef.timeCostsMode = (timecostComboBox.items[timecostComboBox.itemIndex] as UIComboBox.Item).value;
+        infosRef.timeCostsMode = timecostComboBox.items[timecostComboBox.itemIndex].value;
     }
     #endregion
 }
