@@ -216,7 +216,7 @@ public partial class ThreadManager
         }
         else
         {
-            frameBarrier.spin_count_to_turn_busy_wait = strategy.isFrameHybridWaiting ? 6000 : 10000000;
+            frameBarrier.spin_count_to_turn_busy_wait = strategy.isFrameHybridWaiting ? BarrierWaitingStrategy.HYBRID_FRAME_SPIN_COUNT : BarrierWaitingStrategy.BUSY_FRAME_SPIN_COUNT;
             frameBarrier.spin_count_to_turn_event_wait = strategy.frameSpinCountThreshold;
         }
         if (strategy.isPhaseBusyWaiting)
@@ -236,7 +236,7 @@ public partial class ThreadManager
         }
         else
         {
-            phaseBarrier.spin_count_to_turn_busy_wait = strategy.isPhaseHybridWaiting ? 80 : 1000000;
+            phaseBarrier.spin_count_to_turn_busy_wait = strategy.isPhaseHybridWaiting ? BarrierWaitingStrategy.HYBRID_PHASE_SPIN_COUNT : BarrierWaitingStrategy.BUSY_PHASE_SPIN_COUNT;
             phaseBarrier.spin_count_to_turn_event_wait = strategy.phaseSpinCountThreshold;
         }
     }
