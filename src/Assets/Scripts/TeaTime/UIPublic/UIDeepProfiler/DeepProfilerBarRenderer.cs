@@ -10,7 +10,7 @@ public class DeepProfilerBarRenderableDesc {
     public float barSectionYAxixShift;
     public float blockHeight;
     public float blockGapHeight;
-    public bool barSectionMouseInOccama;
+    public bool barSectionMouseIn;
     // in microseconds
     public double timeStart;
     public double timeEnd;
@@ -80,7 +80,7 @@ public class DeepProfilerBarRenderer {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDrawGUI() {
         desc.mousePickResult = null;
-        if (!desc.barSectionMouseInOccama) return;
+        if (!desc.barSectionMouseIn) return;
         var model = devices.model;
         var range = devices.device.threadRange;
         var time = desc.mouseHoverTime / 1000000 * model.freq;

@@ -124,7 +124,7 @@ public class UIDeepProfilerBarGraph : ManualBehaviour {
         barRenderer.desc.barSectionYAxixShift = -40f;
         barRenderer.desc.blockHeight = DeepProfilerBarRenderer.kTalentBarHeight;
         barRenderer.desc.blockGapHeight = DeepProfilerBarRenderer.kTalentBarGapHeight;
-        barRenderer.desc.barSectionMouseInOccama = mouseInBarsSection;
+        barRenderer.desc.barSectionMouseIn = mouseInBarsSection;
         barRenderer.desc.timeStart = timeStart;
         barRenderer.desc.timeEnd = timeStart + barsSection.rectTrans.rect.width * timeScale;
         barRenderer.desc.timeScale = timeScale;
